@@ -19,14 +19,14 @@ namespace Library3DMM
     public partial class ChunkExtractor : Window
     {
         public static readonly DependencyProperty ConvertModelsProperty =
-            DependencyProperty.Register("ConvertModels", typeof(bool?), typeof(MainWindow));
+            DependencyProperty.Register("ConvertModels", typeof(bool?), typeof(ChunkExtractor));
         public static readonly DependencyProperty ConvertImagesProperty =
-            DependencyProperty.Register("ConvertImages", typeof(bool?), typeof(MainWindow));
+            DependencyProperty.Register("ConvertImages", typeof(bool?), typeof(ChunkExtractor));
         public static readonly DependencyProperty TitleExtraProperty =
-            DependencyProperty.Register("TitleExtra", typeof(string), typeof(MainWindow),
+            DependencyProperty.Register("TitleExtra", typeof(string), typeof(ChunkExtractor),
             new PropertyMetadata(""));
         public static readonly DependencyProperty DecompressSectionsProperty =
-            DependencyProperty.Register("DecompressSections", typeof(bool?), typeof(MainWindow),
+            DependencyProperty.Register("DecompressSections", typeof(bool?), typeof(ChunkExtractor),
             new PropertyMetadata(false));
         MainWindow _MainWin;
         protected string installDir;
