@@ -80,7 +80,8 @@ namespace Library3DMM
                     if (++c == 12) return -1;
                 return (1 << c) + Read(c);
             }
-            // Copies a match after its 1 bit; false at the KCDC end marker.
+            // Copies a match after its 1 bit (KCD2 has read its length before, KCDC reads it after the
+            // distance); false at the KCDC end marker.
             bool CopyMatch(int length)
             {
                 int distance;
