@@ -265,13 +265,13 @@ namespace Library3DMM
             int vertexCount = BitConverter.ToUInt16(data, 4);
             int faceCount = BitConverter.ToUInt16(data, 6);
             double factor = scale ? 2.5 : 1;
+            double At(int offset) => Fixed(BitConverter.ToInt32(data, offset));
             MeshGeometry3D mesh = new MeshGeometry3D();
             for (int i = 0; i < vertexCount; i++)
             {
                 int o = 0x30 + 32 * i;
-                mesh.Positions.Add(new Point3D(Fixed(BitConverter.ToInt32(data, o)) / factor,
-                    Fixed(BitConverter.ToInt32(data, o + 4)) / factor, Fixed(BitConverter.ToInt32(data, o + 8)) / factor));
-                mesh.TextureCoordinates.Add(new Point(Fixed(BitConverter.ToInt32(data, o + 12)), Fixed(BitConverter.ToInt32(data, o + 16))));
+                mesh.Positions.Add(new Point3D(At(o) / factor, At(o + 4) / factor, At(o + 8) / factor));
+                mesh.TextureCoordinates.Add(new Point(At(o + 12), At(o + 16)));
             }
             for (int i = 0; i < faceCount; i++)
             {
