@@ -376,8 +376,17 @@ namespace Library3DMM {
                             file.Chunks[chunkwriting].IndexLength += 3u + stringlength + 1u;
                             quadindexsize = file.Chunks[chunkwriting].IndexLength + (uint)p;
                         } else if (file.Chunks[chunkwriting].StringEncoding == Encoding.Unicode) {
+                            // Scan takes this length as a byte count of UTF-16 text. The name
+                            // ends in a two-byte terminator and is padded to a multiple of 4.
+                            byte[] name = Encoding.Unicode.GetBytes(file.Chunks[chunkwriting].String);
                             b.Write((ushort)0x505);
-                            b.Write((char)file.Chunks[chunkwriting].String.Length);
+                            b.Write((char)name.Length);
+                            b.Write(name);
+                            b.Write((ushort)0);
+                            int p = (4 - (3 + name.Length + 2) % 4) % 4;
+                            for (int o = 0; o < p; o++) b.Write('\0');
+                            file.Chunks[chunkwriting].IndexLength += 3u + (uint)name.Length + 2u;
+                            quadindexsize = file.Chunks[chunkwriting].IndexLength + (uint)p;
                         }
                     }
                     indexsize += quadindexsize;

@@ -52,6 +52,8 @@ namespace Library3DMM.Tests
         public void SaveWritesWhatScanReadsBack()
         {
             _3DMMFile file = Movie().Scan();
+            file.Chunks[3].String = "Route";
+            file.Chunks[3].StringEncoding = System.Text.Encoding.Unicode;
             string path = Path.GetTempFileName();
             try
             {
