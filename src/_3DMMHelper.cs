@@ -18,13 +18,15 @@ namespace Library3DMM
     {
         #region Chunk lookups
         /// <summary>
-        /// Follows the first chunk that references this one until a chunk that nothing references.
+        /// Follows the first chunk that references this one until a chunk that nothing references,
+        /// or, in a reference cycle, until it comes back to a chunk it has already passed.
         /// </summary>
         public static _3DMMChunk GetMainContainer(_3DMMChunk chunk)
         {
             if (chunk == null) return null;
             IList<_3DMMChunk> parents = chunk.ReferencedBy;
-            while (parents.Count != 0)
+            var passed = new HashSet<_3DMMChunk>();
+            while (parents.Count != 0 && passed.Add(chunk))
             {
                 chunk = parents[0];
                 parents = chunk.ReferencedBy;

@@ -148,7 +148,7 @@ namespace Library3DMM
                         _3DMMFile file = null;
 
                         // The extension is taken before the blank-name check. It decides the .3th
-                        // lookup below, which runs even when the scan returned null.
+                        // lookup below, which runs only when the scan succeeded.
                         var extension = Path.GetExtension(fileOpener.FileName).ToUpper();
 
                         if (!string.IsNullOrWhiteSpace(fileOpener.FileName))
@@ -169,7 +169,7 @@ namespace Library3DMM
                             MessageBox.Show("The file you specified was not recognized as a 3DMM file.", "Wrong Format");
                         }
 
-                        if (extension == ".3CN")
+                        if (file != null && extension == ".3CN")
                         {
                             try
                             {
@@ -233,8 +233,7 @@ namespace Library3DMM
             // list, IndexOf gives -1.
             int i = main.File.Chunks.ToList().IndexOf(_3DMMHelper.GetMainContainer(main));
             // Distinct removes chunks reached through more than one reference path, so each
-            // appears once and gets one score row. QuadTreeWork recurses with no visited set, so a
-            // reference cycle never ends.
+            // appears once and gets one score row.
             var parts = new ObservableCollection<_3DMMChunk>(QuadTreeWork(main, i).Distinct());
             if (string.IsNullOrWhiteSpace(query))
             {
@@ -245,9 +244,9 @@ namespace Library3DMM
             // can add up to six. For example, "GLPI" against a chunk of type GLPI adds 2, and "1"
             // against ID 10 adds 1.
             var dictionary = new Dictionary<int, int>();
-            // Splitting on single spaces leaves empty words for doubled spaces. An empty word is
-            // contained in every type, string and ID, so every chunk scores at least one.
-            var strings = query.Split(' ');
+            // Empty words from doubled or trailing spaces are dropped, since an empty word is
+            // contained in every type, string and ID.
+            var strings = query.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             for (int j = 0; j < strings.Length; j++)
             {
                 var q = strings[j];
@@ -292,12 +291,14 @@ namespace Library3DMM
         /// <summary>
         /// Depth-first list starting with the chunk itself and followed by everything its
         /// references reach, each reference resolved through UnfakeSkip with the same skip.
+        /// A chunk already followed, as in a reference cycle, is listed but not followed again.
         /// </summary>
-        private IList<_3DMMChunk> QuadTreeWork(_3DMMChunk chunk, int skip = 0)
+        private IList<_3DMMChunk> QuadTreeWork(_3DMMChunk chunk, int skip = 0, HashSet<_3DMMChunk> visited = null)
         {
             List<_3DMMChunk> items = new List<_3DMMChunk>();
             items.Add(chunk);
-            if (chunk.References.Count == 0)
+            visited = visited ?? new HashSet<_3DMMChunk>();
+            if (chunk.References.Count == 0 || !visited.Add(chunk))
             {
                 return items;
             }
@@ -306,7 +307,7 @@ namespace Library3DMM
             {
                 // A new list is built on every step, so the copying grows with the size of the
                 // tree.
-                items = new List<_3DMMChunk>(items.Concat(QuadTreeWork(item, skip)));
+                items = new List<_3DMMChunk>(items.Concat(QuadTreeWork(item, skip, visited)));
             }
             return items;
         }

@@ -20,6 +20,9 @@ namespace Library3DMM.Tests
             Assert.Equal(new[] { "ACTR - 2 (Jogger)", "PATH - 2" }, Names(file.Chunks[0], "actr 2"));
             Assert.Equal(new[] { "MVIE - 0 (Jog)", "ACTR - 2 (Jogger)" }, Names(file.Chunks[0], "jog"));
             Assert.Null(tree.QuadTree(null, "jog"));
+
+            _3DMMFile cycle = new ChunkFileBuilder().Add("ACTR", 1, "", ("PATH", 2, 0)).Add("PATH", 2, "", ("ACTR", 1, 0)).Scan();
+            Assert.Equal(new[] { "ACTR - 1", "PATH - 2" }, Names(cycle.Chunks[0], ""));
         }
 
         [Fact]
