@@ -177,7 +177,7 @@ namespace Library3DMM
                                 bmp = _3DMMHelper.MBMPtoImage(chunkBytes, false, _3DMMHelper.FindPaletteForChunk(a));
                                 be = new BmpBitmapEncoder();
                                 be.Frames.Add(BitmapFrame.Create(bmp));
-                                using (Stream s = File.OpenWrite(_dePath + ".bmp"))
+                                using (Stream s = File.Create(_dePath + ".bmp"))
                                 {
                                     be.Save(s);
                                     continue;
@@ -187,7 +187,7 @@ namespace Library3DMM
                                 bmp = _3DMMHelper.TMAPtoImage(chunkBytes, false);
                                 be = new BmpBitmapEncoder();
                                 be.Frames.Add(BitmapFrame.Create(bmp));
-                                using (Stream s = File.OpenWrite(_dePath + ".bmp"))
+                                using (Stream s = File.Create(_dePath + ".bmp"))
                                 {
                                     be.Save(s);
                                     continue;
@@ -197,7 +197,7 @@ namespace Library3DMM
                                 bmp = _3DMMHelper.ZBMPtoImage(chunkBytes, 0d);
                                 be = new BmpBitmapEncoder();
                                 be.Frames.Add(BitmapFrame.Create(bmp));
-                                using (Stream s = File.OpenWrite(_dePath + ".bmp"))
+                                using (Stream s = File.Create(_dePath + ".bmp"))
                                 {
                                     be.Save(s);
                                     continue;

@@ -127,6 +127,7 @@ namespace Library3DMM
                 // Non-chunk data hides the pane and returns without closing the window.
                 _3DMMChunk node = DataContext as _3DMMChunk;
                 if (node == null) { this.Visibility = Visibility.Collapsed; return; }
+                this.Visibility = Visibility.Visible;
                 _3DMMChunk main = _3DMMHelper.GetMainContainer(node);
 
                 // Clears the mesh selection and re-renders before a new selection is applied.

@@ -195,9 +195,9 @@ namespace Library3DMM
                 //Add actual geometry
                 else if (r.TypeAsString == "BMDL")
                 {
-                    // Dictionary.Add throws if two references share a RefID. The CMTL branch below
-                    // checks ContainsKey first, because a BMDL may already have been added here.
-                    this.BMDLs.Add((ushort)r.RefID, _3DMMHelper.UnfakeSkip(r, PositionInFile));
+                    // The entry is set rather than added, because a CMTL listed earlier may
+                    // already have added this BMDL. The CMTL branch below checks ContainsKey.
+                    this.BMDLs[(ushort)r.RefID] = _3DMMHelper.UnfakeSkip(r, PositionInFile);
                     continue;
                 }
                 else if (r.TypeAsString == "CMTL")
@@ -433,17 +433,17 @@ namespace Library3DMM
                         }
                         else { throw new KeyNotFoundException(); }
 
+                        // A part past the CMTL's entries uses its first entry, on every frame, for
+                        // the TXXF and material lookups below.
+                        if (CMTLs[CMTLRefID].Length <= costumeCount)
+                            costumeCount = 0;
+
                         // Meshes are cached by BMDL ID. The TXXF UV remap is therefore applied
                         // only once, using whichever costume first builds the mesh. Later costumes
                         // that share the BMDL reuse those UVs.
                         if (!this.MESH.ContainsKey(bodyPart.ID))
                         {
                             this.MESH.Add(bodyPart.ID, _3DMMHelper.BMDLtoMesh(bodyPart.Source));
-                            // This clamps costumeCount only here, on first build. Later lookups
-                            // with the same costumeCount rely on the array being long enough, and
-                            // any failure falls to the per-part catch.
-                            if (CMTLs[CMTLRefID].Length <= costumeCount)
-                                costumeCount = 0;
                             if (CMTLs[CMTLRefID][costumeCount].ContainsKey("TXXF"))
                             {
                                 var txxf = CMTLs[CMTLRefID][costumeCount]["TXXF"] as Dictionary<string, uint>;
