@@ -121,7 +121,7 @@ namespace Library3DMM {
 
                 // The index starts with a 20-byte header: marker, chunk count, quads length,
                 // 0xFFFFFFFF, then 20.
-                fs.Seek((long)scanned.IndexOffset, SeekOrigin.Begin);
+                fs.Seek(scanned.IndexOffset, SeekOrigin.Begin);
                 scanned.IndexMarker = b.ReadUInt32();
                 scanned.QuadCount = b.ReadUInt32();
                 scanned.QuadsLength = b.ReadUInt32();
@@ -148,7 +148,7 @@ namespace Library3DMM {
 
                 // Stacks give back their items last first, so chunk 0 gets the last name read.
                 // Names therefore stay paired with the index entry read at the same position.
-                Stack<string> StringQueue = new Stack<string>();
+                Stack<string> nameStack = new Stack<string>();
                 /*
                  Read strings.
                  At the end of the file (indexsize + 20) following the references for each Quad is
@@ -168,7 +168,7 @@ namespace Library3DMM {
                 // chunks are present.
                 if (fs.Position < fs.Length) {
                     for (int i = 0; i < scanned.QuadCount; i++) {
-                        StringQueue.Push(b.ReadString());
+                        nameStack.Push(b.ReadString());
                     }
                 }
                 
@@ -177,7 +177,7 @@ namespace Library3DMM {
                 for (int i = 0; i < scanned.QuadCount; i++) {
                     string name = "";
                     // A chunk with no stored name gets an empty string.
-                    if (StringQueue.Count != 0) name = StringQueue.Pop();
+                    if (nameStack.Count != 0) name = nameStack.Pop();
                     scanned.Chunks[i] = new _3DMMChunk(scanned, name);
 
                     // Set pointers
@@ -194,7 +194,7 @@ namespace Library3DMM {
                     fs.Seek(index_offset + scanned.Chunks[i].IndexOffset, SeekOrigin.Begin);
 
                     // Read rawish data
-                    scanned.Chunks[i].Type = scanned.Chunks[i].Type = b.ReadChars(4).Reverse().ToArray();
+                    scanned.Chunks[i].Type = b.ReadChars(4).Reverse().ToArray();
                     scanned.Chunks[i].ID = b.ReadUInt32();
                     scanned.Chunks[i].SectionOffset = b.ReadUInt32();
                     scanned.Chunks[i].Mode = b.ReadChar();
@@ -399,7 +399,7 @@ namespace Library3DMM {
                 for (int chunkwriting = 0; chunkwriting < file.Chunks.Count; chunkwriting++) {
                     b.Write(file.Chunks[chunkwriting].IndexOffset);
                     b.Write(file.Chunks[chunkwriting].IndexLength);
-                    quadindexlength += (uint)(4 + 4);
+                    quadindexlength += 4 + 4;
                 }
 
                 // This brings back the order Scan leaves the chunks in.
@@ -408,7 +408,7 @@ namespace Library3DMM {
                 // Fix header
                 fs.Seek(16, SeekOrigin.Begin);
 
-                file.IndexLength = 20 + (uint)indexsize + quadindexlength;
+                file.IndexLength = 20 + indexsize + quadindexlength;
                 file.FileLength = (uint)fs.Length;
 
                 b.Write(file.FileLength);
