@@ -42,7 +42,7 @@ namespace Library3DMM
             {
                 if (offsetDirectory == null) { throw new FormatException(); }
                 // Go to start of sections table
-                ms.Seek((long)offsetDirectory.Value, SeekOrigin.Begin);
+                ms.Seek(offsetDirectory.Value, SeekOrigin.Begin);
                 for (int cIndex = 0; cIndex < CostumeCount; cIndex++)
                 {
                     this.CostumeSections.Add(new BodySetCostumeSection

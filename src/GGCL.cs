@@ -39,7 +39,7 @@ namespace Library3DMM
             {
                 if (offsetDirectory == null) { throw new FormatException(); }
                 // Go to start of frames table
-                ms.Seek((long)offsetDirectory.Value, SeekOrigin.Begin);
+                ms.Seek(offsetDirectory.Value, SeekOrigin.Begin);
 
                 for (int frameIndex = 0; frameIndex < FrameCount; frameIndex++)
                 {

@@ -58,7 +58,7 @@ namespace Library3DMM
         /// <returns>The matrix to move its body part in a paticular way, as calculated from these chunk types</returns>
         public MatrixTransform3D GetTransformation(int partindex, int frame, GLXF glxf, GGCL ggcl)
         {
-            Matrix3D calc_matrix = glxf.Matrices[(int)ggcl.Frames[frame].GLXFEntryRefIDs[partindex]];
+            Matrix3D calc_matrix = glxf.Matrices[ggcl.Frames[frame].GLXFEntryRefIDs[partindex]];
 
             // Append the matrix of each parent part in turn until the root of the tree is reached.
             // A chain longer than the number of parts can only come from a loop in the tree.
@@ -69,7 +69,7 @@ namespace Library3DMM
                 short p = ParentPartFromIndex[i];
                 if (p < 0) { break; }
                 if (++steps > ParentPartFromIndex.Count) { throw new FormatException(); }
-                calc_matrix.Append(glxf.Matrices[(int)ggcl.Frames[frame].GLXFEntryRefIDs[p]]);
+                calc_matrix.Append(glxf.Matrices[ggcl.Frames[frame].GLXFEntryRefIDs[p]]);
                 i = p;
             }
 

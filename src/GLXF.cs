@@ -32,7 +32,7 @@ namespace Library3DMM
             { baseChunk =  new _3DMMFake(chunk) { Source = _3DMMHelper.DecompressSource(chunk.Source) }; }
             Matrices = new List<Matrix3D>();
 
-            float floatify = (float)0x010000;
+            float floatify = 0x010000;
             #region Reads bytes
             using (MemoryStream ms = new MemoryStream(baseChunk.Source as byte[]))
             using (BinaryReader reader = new BinaryReader(ms))
