@@ -33,22 +33,22 @@ namespace Library3DMM
         public bool? ConvertModels
         {
             get { return (bool?)GetValue(ConvertModelsProperty); }
-            set { SetValue(ConvertModelsProperty, (object)value); }
+            set { SetValue(ConvertModelsProperty, value); }
         }
         public bool? ConvertImages
         {
             get { return (bool?)GetValue(ConvertImagesProperty); }
-            set { SetValue(ConvertImagesProperty, (object)value); }
+            set { SetValue(ConvertImagesProperty, value); }
         }
         public string TitleExtra
         {
             get { return (string)GetValue(TitleExtraProperty); }
-            set { SetValue(TitleExtraProperty, (object)value); }
+            set { SetValue(TitleExtraProperty, value); }
         }
         public bool? DecompressSections
         {
             get { return (bool?)GetValue(DecompressSectionsProperty); }
-            set { SetValue(DecompressSectionsProperty, (object)value); }
+            set { SetValue(DecompressSectionsProperty, value); }
         }
         public ObjectDataProvider ChunkTypeGetter { get; protected set; }
         public ObjectDataProvider FilePathValidator { get; protected set; }
@@ -103,7 +103,7 @@ namespace Library3DMM
                     Directory.CreateDirectory(_savepath);
                 }
 
-                DoStuffAsync(_savepath, _MainWin.CurrentFile.Chunks.ToArray());
+                ExtractChunks(_savepath, _MainWin.CurrentFile.Chunks.ToArray());
             }
         }
 
@@ -113,7 +113,7 @@ namespace Library3DMM
         /// </summary>
         /// <param name="path">save path</param>
         /// <param name="quads">chunks to be extracted</param>
-        public void DoStuffAsync(string path, _3DMMChunk[] quads, bool multiple = true)
+        public void ExtractChunks(string path, _3DMMChunk[] quads, bool multiple = true)
         {
             IsEnabled = false;
             if ((string)ChunkTypeSelector.SelectedValue != "[EVERYTHING]" & multiple)
@@ -278,9 +278,9 @@ namespace Library3DMM
         public string[] GetDistinctChunkTypes(_3DMMFile file)
         {
             if (file == null) return null;
-            List<string> drawBoard = new List<string> { "[EVERYTHING]" };
-            drawBoard.AddRange(file.Chunks.Select(a => new string(a.Type)).Distinct().OrderBy(a => a));
-            return drawBoard.ToArray();
+            List<string> chunkTypes = new List<string> { "[EVERYTHING]" };
+            chunkTypes.AddRange(file.Chunks.Select(a => new string(a.Type)).Distinct().OrderBy(a => a));
+            return chunkTypes.ToArray();
         }
 
         public ValidateFilePathValues ValidateFilePath(string path)
