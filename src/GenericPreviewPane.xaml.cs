@@ -167,16 +167,14 @@ namespace Library3DMM
                             return -1;
                         })();
                         if (connectedMDIdx == -1) throw new NullReferenceException();
-                        int md = connectedMDIdx;
                         // Any failure in this block, such as an empty collection or a bad index,
                         // also falls through to the CMTL fallback.
                         var frame = EditorPane.GGCLs[0].Frames[0];
-                        var frameType = frame.GetType();
-                        bodyPart = (ushort)EditorPane.GLBS.BodyPartEntries[md];
+                        bodyPart = EditorPane.GLBS.BodyPartEntries[connectedMDIdx];
                         // Counts the earlier slots that share this body part, giving this model's
-                        // position within its part. For example, entries [0,1,1,2] with md = 2
-                        // give bodyPart 1 and bodyPartIndex 1.
-                        for (int i = 0; i < md; ++i) if (EditorPane.GLBS.BodyPartEntries[i] == bodyPart) ++bodyPartIndex;
+                        // position within its part. For example, entries [0,1,1,2] with
+                        // connectedMDIdx = 2 give bodyPart 1 and bodyPartIndex 1.
+                        for (int i = 0; i < connectedMDIdx; ++i) if (EditorPane.GLBS.BodyPartEntries[i] == bodyPart) ++bodyPartIndex;
                         // Uses the first costume material listed for the body part.
                         cmtl = EditorPane.GGCM.CostumeSections[bodyPart].CMTLRefIDs[0];
                     }
