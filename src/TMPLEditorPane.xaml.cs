@@ -338,7 +338,6 @@ namespace Library3DMM
 
 
             ModelGroup.Children.Clear();
-            bool showWarn = false;
 
             try
             {
@@ -347,7 +346,7 @@ namespace Library3DMM
                 // MaxFrame is refreshed from the selected action's GGCL just above, so a frame
                 // past the end wraps back into range, e.g. frame 25 with FrameCount 10 becomes 5.
                 // A FrameCount of 0 would never leave this loop.
-                while (frame >= (double)this.MaxFrame)
+                while (frame >= this.MaxFrame)
                 {
                     frame -= (int)this.MaxFrame;
                 }
@@ -361,13 +360,13 @@ namespace Library3DMM
                     try
                     {
                         ushort bodyset = this.GLBS.BodyPartEntries[n];
-                        int costumeCount = 0;
+                        int bodyPartIndex = 0;
                         //Test costume
                         for (int i = 0; i < n; i++)
                         {
                             if (this.GLBS.BodyPartEntries[i] == bodyset)
                             {
-                                costumeCount++;
+                                bodyPartIndex++;
                             }
                         }
 
@@ -426,17 +425,17 @@ namespace Library3DMM
                         {
                             bodyPart = BMDLs[this.GGCLs[actionIndex].Frames[frame].BMDLRefIDs[n]];
                         }
-                        else if (CMTLs[CMTLRefID][costumeCount].ContainsKey("BMDL"))
+                        else if (CMTLs[CMTLRefID][bodyPartIndex].ContainsKey("BMDL"))
                         {
-                            uint? bmdl = CMTLs[CMTLRefID][costumeCount]["BMDL"] as uint?;
+                            uint? bmdl = CMTLs[CMTLRefID][bodyPartIndex]["BMDL"] as uint?;
                             bodyPart = BMDLs[(ushort)bmdl.Value];
                         }
                         else { throw new KeyNotFoundException(); }
 
                         // A part past the CMTL's entries uses its first entry, on every frame, for
                         // the TXXF and material lookups below.
-                        if (CMTLs[CMTLRefID].Length <= costumeCount)
-                            costumeCount = 0;
+                        if (CMTLs[CMTLRefID].Length <= bodyPartIndex)
+                            bodyPartIndex = 0;
 
                         // Meshes are cached by BMDL ID. The TXXF UV remap is therefore applied
                         // only once, using whichever costume first builds the mesh. Later costumes
@@ -444,9 +443,9 @@ namespace Library3DMM
                         if (!this.MESH.ContainsKey(bodyPart.ID))
                         {
                             this.MESH.Add(bodyPart.ID, _3DMMHelper.BMDLtoMesh(bodyPart.Source));
-                            if (CMTLs[CMTLRefID][costumeCount].ContainsKey("TXXF"))
+                            if (CMTLs[CMTLRefID][bodyPartIndex].ContainsKey("TXXF"))
                             {
-                                var txxf = CMTLs[CMTLRefID][costumeCount]["TXXF"] as Dictionary<string, uint>;
+                                var txxf = CMTLs[CMTLRefID][bodyPartIndex]["TXXF"] as Dictionary<string, uint>;
                                 this.MESH[bodyPart.ID] = _3DMMHelper.TXXFMesh(this.MESH[bodyPart.ID], txxf);
                             }
                         }
@@ -458,13 +457,13 @@ namespace Library3DMM
                         if (SelectedMesh != null && SelectedMesh == bodyPart.ID)
                         {
                             MaterialGroup matGroup = new MaterialGroup();
-                            matGroup.Children.Add(CMTLs[CMTLRefID][costumeCount]["MAT"] as DiffuseMaterial);
+                            matGroup.Children.Add(CMTLs[CMTLRefID][bodyPartIndex]["MAT"] as DiffuseMaterial);
                             matGroup.Children.Add(SelectMaterial);
                             frag.Material = matGroup;
                         }
                         else
                         {
-                            frag.Material = CMTLs[CMTLRefID][costumeCount]["MAT"] as DiffuseMaterial;
+                            frag.Material = CMTLs[CMTLRefID][bodyPartIndex]["MAT"] as DiffuseMaterial;
                         }
 
                         Transform3DGroup t3d = new Transform3DGroup();
@@ -475,7 +474,6 @@ namespace Library3DMM
                     }
                     catch
                     {
-                        showWarn = true;
                     }
                 }
             }
