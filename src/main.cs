@@ -214,7 +214,7 @@ namespace Library3DMM
 }
 #endregion MainWindow
 
-#region Library3DMM
+#region MainWindowPresenterMethods
 namespace Library3DMM
 {
     public class MainWindowPresenterMethods
@@ -231,10 +231,10 @@ namespace Library3DMM
             // The index of the chunk's main container within the file's chunk list is passed down
             // as the skip value for resolving every reference; if the container is not in the
             // list, IndexOf gives -1.
-            int i = main.File.Chunks.ToList().IndexOf(_3DMMHelper.GetMainContainer(main));
+            int containerIndex = main.File.Chunks.ToList().IndexOf(_3DMMHelper.GetMainContainer(main));
             // Distinct removes chunks reached through more than one reference path, so each
             // appears once and gets one score row.
-            var parts = new ObservableCollection<_3DMMChunk>(QuadTreeWork(main, i).Distinct());
+            var parts = new ObservableCollection<_3DMMChunk>(QuadTreeWork(main, containerIndex).Distinct());
             if (string.IsNullOrWhiteSpace(query))
             {
                 return parts;
@@ -243,46 +243,46 @@ namespace Library3DMM
             // contained match on type, string or ID, and one more for an exact match, so a word
             // can add up to six. For example, "GLPI" against a chunk of type GLPI adds 2, and "1"
             // against ID 10 adds 1.
-            var dictionary = new Dictionary<int, int>();
+            var scores = new Dictionary<int, int>();
             // Empty words from doubled or trailing spaces are dropped, since an empty word is
             // contained in every type, string and ID.
-            var strings = query.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            for (int j = 0; j < strings.Length; j++)
+            var words = query.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            for (int j = 0; j < words.Length; j++)
             {
-                var q = strings[j];
+                var q = words[j];
 
                 for (int k = 0; k < parts.Count; k++)
                 {
-                    if (!dictionary.ContainsKey(k))
-                        dictionary.Add(k, 0);
+                    if (!scores.ContainsKey(k))
+                        scores.Add(k, 0);
 
                     _3DMMChunk chunk = parts[k];
                     // Type and string are compared upper-cased, but the ID is compared against the
                     // word as typed, since digits have no case.
                     if (new string(chunk.Type).Contains(q.ToUpper()))
-                        dictionary[k]++;
+                        scores[k]++;
                     if (new string(chunk.Type) == q.ToUpper())
-                        dictionary[k]++;
+                        scores[k]++;
                     if (chunk.String.ToUpper().Contains(q.ToUpper()))
-                        dictionary[k]++;
+                        scores[k]++;
                     if (chunk.String.ToUpper() == q.ToUpper())
-                        dictionary[k]++;
+                        scores[k]++;
                     if (chunk.ID.ToString().Contains(q))
-                        dictionary[k]++;
+                        scores[k]++;
                     if (chunk.ID.ToString() == q)
-                        dictionary[k]++;
+                        scores[k]++;
                 }
             }
             var qualifyingParts = new List<_3DMMChunk>();
             // Highest total first. Chunks that no word matched keep a zero score and are dropped
             // below.
-            var sortedDictionary = dictionary.OrderByDescending(e => e.Value).ToList();
-            for (int j = 0; j < sortedDictionary.Count; j++)
+            var sortedScores = scores.OrderByDescending(e => e.Value).ToList();
+            for (int j = 0; j < sortedScores.Count; j++)
             {
-                var del = sortedDictionary[j];
-                if (del.Value != 0)
+                var score = sortedScores[j];
+                if (score.Value != 0)
                 {
-                    qualifyingParts.Add(parts[del.Key]);
+                    qualifyingParts.Add(parts[score.Key]);
                 }
             }
             return qualifyingParts;
@@ -313,11 +313,11 @@ namespace Library3DMM
         }
     }
 }
-#endregion Library3DMM
+#endregion MainWindowPresenterMethods
 
 namespace Library3DMM
 {
-#region Library3DMM
+#region Properties
     namespace Properties
     {
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
