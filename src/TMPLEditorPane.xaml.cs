@@ -169,7 +169,7 @@ namespace Library3DMM
 
             // UnfakeSkip resolves references relative to the owning chunk's index within its file,
             // so this index is passed to every call below.
-            int PositionInFile = CurrentChunk.File.Chunks.ToList().IndexOf(CurrentChunk);
+            int PositionInFile = CurrentChunk.File.Chunks.IndexOf(CurrentChunk);
 
             //Load all data
             foreach (_3DMMFake r in CurrentChunk.References)
@@ -299,7 +299,7 @@ namespace Library3DMM
                         a.ID == CurrentChunk.ID && a.TypeAsString.Contains("TH")).ToArray();
                     if (_ActorPreviewChunks.Length != 0)
                     {
-                        int thChunkLocationInTH = _ActorPreviewChunks[0].File.Chunks.ToList().IndexOf(_ActorPreviewChunks[0]);
+                        int thChunkLocationInTH = _ActorPreviewChunks[0].File.Chunks.IndexOf(_ActorPreviewChunks[0]);
                         // This follows the first reference twice, from the TH chunk to an
                         // intermediate chunk to the MBMP, resolving both against the TH chunk's
                         // index.
@@ -351,7 +351,7 @@ namespace Library3DMM
                     frame -= (int)this.MaxFrame;
                 }
 
-                int PositionInFile = CurrentChunk.File.Chunks.ToList().IndexOf(CurrentChunk);
+                int PositionInFile = CurrentChunk.File.Chunks.IndexOf(CurrentChunk);
                 // The loop runs once per model reference in this frame. n is also used as the
                 // index into GLBS.BodyPartEntries and as the bone index passed to
                 // GLPI.GetTransformation, so these lists must line up entry for entry.

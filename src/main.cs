@@ -231,7 +231,7 @@ namespace Library3DMM
             // The index of the chunk's main container within the file's chunk list is passed down
             // as the skip value for resolving every reference; if the container is not in the
             // list, IndexOf gives -1.
-            int containerIndex = main.File.Chunks.ToList().IndexOf(_3DMMHelper.GetMainContainer(main));
+            int containerIndex = main.File.Chunks.IndexOf(_3DMMHelper.GetMainContainer(main));
             // Distinct removes chunks reached through more than one reference path, so each
             // appears once and gets one score row.
             var parts = new ObservableCollection<_3DMMChunk>(QuadTreeWork(main, containerIndex).Distinct());
